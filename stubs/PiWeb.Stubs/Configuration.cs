@@ -65,11 +65,12 @@ namespace Zenlelio.WELVIREL.PiWeb.Api.DataService.Rest
 
 		public bool IsCharacteristicKey( ushort key ) => CharacteristicAttributes.Any( d => d.Key == key );
 
+		/// <summary>Characteristic for a characteristic attribute, Value for a measurement attribute (as the callers read it), else null.</summary>
 		public Entity? GetTypeForKey( ushort key )
 		{
 			if( IsCharacteristicKey( key ) )
 				return Entity.Characteristic;
-			return MeasurementAttributes.Any( d => d.Key == key ) ? Entity.Measurement : null;
+			return MeasurementAttributes.Any( d => d.Key == key ) ? Entity.Value : null;
 		}
 
 		public AbstractAttributeDefinition GetDefinition( ushort key ) => CharacteristicAttributes.Concat( MeasurementAttributes ).FirstOrDefault( d => d.Key == key );
