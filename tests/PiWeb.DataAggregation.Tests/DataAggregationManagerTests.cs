@@ -39,14 +39,20 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.Tests
 			Assert.Equal( state.Settings, ( await manager.LoadLastStateAsync() ).Settings );
 		}
 
-		[Fact]
-		public async Task StateOfANewerVersionIsRefused()
+		private Task WriteRawDataAsync( string fileName, string content )
 		{
-			var info = new RawDataInformation( RawDataTargetEntity.CreateForPart( _Server.Model[ TestServer.TargetPath ].Uuid ), -1 ) { FileName = "Weekly" + DataAggregationState.Extension };
-			var data = Encoding.UTF8.GetBytes( "<DataAggregationState><Version>99.0</Version></DataAggregationState>" );
-			await _Server.Model.RawDataModel.WriteRawDataAsync( new[] { RawDataHelper.CreateRawDataEntry( data, info ) } );
+			var info = new RawDataInformation( RawDataTargetEntity.CreateForPart( _Server.Model[ TestServer.TargetPath ].Uuid ), -1 ) { FileName = fileName };
+			return _Server.Model.RawDataModel.WriteRawDataAsync( new[] { RawDataHelper.CreateRawDataEntry( Encoding.UTF8.GetBytes( content ), info ) } );
+		}
+
+		[Fact]
+		public async Task StateOfANewerVersionIsRefusedAndUnreadableSettingsGiveNull()
+		{
+			await WriteRawDataAsync( "Weekly" + DataAggregationState.Extension, "<DataAggregationState><Version>99.0</Version></DataAggregationState>" );
+			await WriteRawDataAsync( "Weekly" + DataAggregationSettings.Extension, "<DataAggregationSettings><Version>1.0" );
 
 			await Assert.ThrowsAsync<DataAggregationSettingsTooNewException>( () => _Server.Manager().LoadLastStateAsync() );
+			Assert.Null( await _Server.Manager().LoadSettingsAsync() );
 		}
 
 		[Fact]
