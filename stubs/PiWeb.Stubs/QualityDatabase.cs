@@ -113,15 +113,8 @@ namespace Zenlelio.WELVIREL.NGPS.Data.Qdb.QdbInterfaces.V9_64_0
 				result = result.Take( filter.LimitResult );
 
 			var selected = filter.RequestedMeasurementAttributes?.Attributes;
-			return Task.FromResult( result.Select( m => new DataMeasurement
-			{
-				Uuid = m.Uuid,
-				PartUuid = m.PartUuid,
-				LastModified = m.LastModified,
-				Status = m.Status,
-				Attributes = m.Attributes.Where( a => selected == null || selected.Contains( a.Key ) ).ToArray(),
-				Characteristics = m.Characteristics.Where( c => valueFilter?.CharacteristicsUuidList == null || valueFilter.CharacteristicsUuidList.Contains( c.Uuid ) ).ToArray()
-			} ).ToArray() );
+			return Task.FromResult( result.Select( m => Copy( m, key => selected == null || selected.Contains( key ),
+				uuid => valueFilter?.CharacteristicsUuidList == null || valueFilter.CharacteristicsUuidList.Contains( uuid ) ) ).ToArray() );
 		}
 
 		public Task CreateMeasurementValues( DataMeasurement[] measurements, CancellationToken cancellationToken )
@@ -129,11 +122,7 @@ namespace Zenlelio.WELVIREL.NGPS.Data.Qdb.QdbInterfaces.V9_64_0
 			foreach( var m in measurements )
 			{
 				_Store.Measurements.RemoveAll( existing => existing.Uuid == m.Uuid );
-				_Store.Measurements.Add( new DataMeasurement
-				{
-					Uuid = m.Uuid, PartUuid = m.PartUuid, LastModified = m.LastModified, Status = m.Status,
-					Attributes = m.Attributes.ToArray(), Characteristics = ( m.Characteristics ?? Array.Empty<DataCharacteristic>() ).ToArray()
-				} );
+				_Store.Measurements.Add( Copy( m, key => true, uuid => true ) );
 			}
 			return Task.CompletedTask;
 		}
@@ -143,6 +132,17 @@ namespace Zenlelio.WELVIREL.NGPS.Data.Qdb.QdbInterfaces.V9_64_0
 			_Store.Measurements.RemoveAll( m => uuids.Contains( m.Uuid ) );
 			return Task.CompletedTask;
 		}
+
+		/// <summary>A copy of the measurement with the attributes and values that the filters keep.</summary>
+		private static DataMeasurement Copy( DataMeasurement m, Func<ushort, bool> keepAttribute, Func<Guid, bool> keepValue ) => new DataMeasurement
+		{
+			Uuid = m.Uuid,
+			PartUuid = m.PartUuid,
+			LastModified = m.LastModified,
+			Status = m.Status,
+			Attributes = m.Attributes.Where( a => keepAttribute( a.Key ) ).ToArray(),
+			Characteristics = ( m.Characteristics ?? Array.Empty<DataCharacteristic>() ).Where( c => keepValue( c.Uuid ) ).ToArray()
+		};
 
 		private static bool Matches( SimpleMeasurement measurement, GenericSearchCondition condition )
 		{
