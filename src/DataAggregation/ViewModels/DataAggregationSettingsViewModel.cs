@@ -129,6 +129,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.ViewModels
                     && _InspectionPlanModel.Configuration.IsCharacteristicKey((ushort)2571))
                 {
                     Model.GroupByAttribute = (ushort)2571;
+                    RaisePropertyChanged(nameof(SelectedGroupByCharacteristic));
                     return;
                 }
 

@@ -195,7 +195,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.ViewModels
 
         private void ExecuteResetSettings()
         {
-            Settings = new DataAggregationSettingsViewModel(_LastFetchedSettings, Model.WritableInspectionPlanModel, Model.ToleranceLimitsConfiguration, _LoginRequestHandler, TaskManager, Notifications);
+            Settings = new DataAggregationSettingsViewModel(_LastFetchedSettings.Clone<DataAggregationSettings>(), Model.WritableInspectionPlanModel, Model.ToleranceLimitsConfiguration, _LoginRequestHandler, TaskManager, Notifications);
         }
 
         private void ExecuteStart()
@@ -289,7 +289,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.ViewModels
                         }
 
                         await Model.UploadSettingsAsync(Settings.Model);
-                        _LastFetchedSettings = Settings.Model;
+                        _LastFetchedSettings = Settings.Model.Clone<DataAggregationSettings>();
                         notifier.SetProgress(10);
 
                         var dataAggregation = new DataAggregation(Model.WritableInspectionPlanModel, Model.TargetPath, Settings.Model, _QualityDatabaseFactory, Settings.ToleranceLimitsConfiguration);
