@@ -58,7 +58,8 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.Tests
 		public async Task GroupByAttributeCountsPerGroup()
 		{
 			var a1 = _Server.AddCharacteristic( "A1", "A" );
-			var a2 = _Server.AddCharacteristic( "A2", "A" );
+			// A server returns every attribute value as an instance of its own
+			var a2 = _Server.AddCharacteristic( "A2", new string( 'A', 1 ) );
 			var b = _Server.AddCharacteristic( "B1", "B" );
 			var none = _Server.AddCharacteristic( "N" );
 			_Server.AddMeasurement( LastWeek, null, ( a1, 0.0 ), ( a2, 1.3 ), ( b, 0.7 ), ( none, 0.0 ) );

@@ -349,7 +349,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 
                         if (_InspectionPlanModel[targetPath] != null)
                         {
-                            var tmpCharacteristics = filteredCharacteristics.Where(ch => CharacteristicGroupKeySelector(_InspectionPlanModel[ch.Uuid][Settings.GroupByAttribute.Value]) == group.Key)
+                            var tmpCharacteristics = filteredCharacteristics.Where(ch => Equals(CharacteristicGroupKeySelector(_InspectionPlanModel[ch.Uuid][Settings.GroupByAttribute.Value]), group.Key))
                                 .ToArray();
                             var aggregatedCharacteristic = AggregateCharacteristic(
                                 tmpCharacteristics,
@@ -429,9 +429,10 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
                             Value = condition.GetValue2QdbQuery((_InspectionPlanModel.ServiceInformation.Edition != Backend.Internal.Common.DataService.Rest.Edition.Enterprise)),
                         });
                     }
-                    catch
+                    catch (Exception exception)
                     {
-                        // ignored
+                        Log.Error($"The measurement criterion for attribute {condition.Definition.Key} cannot be used in the query.", exception);
+                        throw;
                     }
                 }
 
