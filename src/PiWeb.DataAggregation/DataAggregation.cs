@@ -27,7 +27,6 @@ using Zenlelio.WELVIREL.NGPS.Data.Qdb;
 using Zenlelio.WELVIREL.NGPS.Data.Qdb.CategorySelectionService;
 using Zenlelio.WELVIREL.NGPS.Data.Qdb.Controls.Wpf.Viewmodels;
 using Zenlelio.WELVIREL.NGPS.Data.Qdb.InspectionPlan.Filter;
-using Zenlelio.WELVIREL.NGPS.Data.Qdb.InspectionPlanService;
 using Zenlelio.WELVIREL.Globals.SystemExpressions;
 using Zenlelio.WELVIREL.Globals.SystemExpressions.Semantics.Evaluation;
 using Zenlelio.WELVIREL.Globals.SystemExpressions.Semantics.SystemVariables;
@@ -40,9 +39,9 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
     public class DataAggregation
     {
         private static readonly ILog Log = LogManager.GetLogger("DataAggregationHelper");
-        public static readonly ImmutableList<string> CharacteristicPathNameList = ImmutableList.Create("OK",
-            "OutOfWarning", "OutOfTolerance", "OutOfScrap", LessTolerancePlus05PathName, LessTolerancePlus10PathName,
-            LessTolerancePlus15PathName, LessTolerancePlus20PathName, GreaterTolerancePlus20PathName, "Count");
+        public static readonly ImmutableList<string> CharacteristicPathNameList = ImmutableList.Create(OkPathName,
+            OutOfWarningPathName, OutOfTolerancePathName, OutOfScrapPathName, LessTolerancePlus05PathName, LessTolerancePlus10PathName,
+            LessTolerancePlus15PathName, LessTolerancePlus20PathName, GreaterTolerancePlus20PathName, CountPathName);
 
         public const string OkPathName = "OK";
         public const string OutOfWarningPathName = "OutOfWarning";
@@ -293,7 +292,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 
                 foreach (var group in dataCharacteristics.GroupBy(ch => AggregateGroupKeySelector(ch.Uuid, _InspectionPlanModel[ch.Uuid][Settings.AggregateByAttribute.Value])))
                 {
-                    groupedCharacteristics.Add(@group);
+                    groupedCharacteristics.Add(group);
                 }
             }
             else
@@ -343,7 +342,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
                     // Group characteristics by attribute like configured in settings
                     foreach (var group in characteristics.GroupBy(ch => CharacteristicGroupKeySelector(ch[Settings.GroupByAttribute.Value])))
                     {
-                        string pathName = group.Key != null ? Convert.ToString(@group.Key) : CategorySelectionService.Category.InvariantUndefined.Value;
+                        string pathName = group.Key != null ? Convert.ToString(group.Key) : CategorySelectionService.Category.InvariantUndefined.Value;
 
                         var targetPath = PathInformation.Combine(currentTargetPart.Path, new PathElement(InspectionPlanEntity.Characteristic, pathName));
 
@@ -426,7 +425,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
                         {
                             Attribute = condition.Definition.Key,
                             Operation = condition.Operation,
-                            Value = condition.GetValue2QdbQuery((_InspectionPlanModel.ServiceInformation.Edition != Backend.Internal.Common.DataService.Rest.Edition.Enterprise)),
+                            Value = condition.GetValue2QdbQuery(_InspectionPlanModel.ServiceInformation.Edition != Backend.Internal.Common.DataService.Rest.Edition.Enterprise),
                         });
                     }
                     catch (Exception exception)
@@ -486,7 +485,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
             {
                 foreach (var group in characteristics.GroupBy(en => CharacteristicGroupKeySelector(en[Settings.GroupByAttribute.Value])))
                 {
-                    var pathName = group.Key != null ? Convert.ToString(@group.Key) : CategorySelectionService.Category.InvariantUndefined.Value;
+                    var pathName = group.Key != null ? Convert.ToString(group.Key) : CategorySelectionService.Category.InvariantUndefined.Value;
                     if (string.IsNullOrEmpty(pathName))
                     {
                         continue;
@@ -598,14 +597,14 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
             }
         }
 
-        private async Task<List<DataMeasurement>> FetchMeasuredValuesAsync(PathInformation sourcePart,
+        private async Task<List<DataMeasurement>> FetchMeasuredValuesAsync(PathInformation sourcePartPath,
             IInspectionPlanEntity[] characteristics, SimpleMeasurement[] measurements,
             ILoginRequestHandler loginRequestHandler, INotifier notifier, CancellationToken cancellationToken)
         {
             var result = new List<DataMeasurement>();
 
-            Log.Info(@"Reading measured values for part '" + sourcePart.Name + @"'...");
-            using (notifier.PushMessage(ResourceHelper.Format(typeof(DataAggregation), "Status_ReadingMeasurementValues", sourcePart.Name)))
+            Log.Info(@"Reading measured values for part '" + sourcePartPath.Name + @"'...");
+            using (notifier.PushMessage(ResourceHelper.Format(typeof(DataAggregation), "Status_ReadingMeasurementValues", sourcePartPath.Name)))
             {
                 var lookupService = LookupServiceAdapter.CreateLookupService(_InspectionPlanModel);
 
@@ -874,8 +873,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
             /* To increase performance only 1 week is searched each time and going until the startTime. 
              * (Reading all from the beginning would actually be more easy, but would fail or be really slow for data which don't have id.)
              */
-            var originalStartTime = startTime;
-            var currentStartTime = originalStartTime;
+            var currentStartTime = startTime;
             while (true)
             {
                 var currentEndTime = currentStartTime + TimeSpan.FromDays(7);
@@ -915,7 +913,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
                 }
 
                 // too much time passed, no data available
-                if (originalStartTime - currentStartTime > TimeSpan.FromDays(365))
+                if (startTime - currentStartTime > TimeSpan.FromDays(365))
                 {
                     break;
                 }
@@ -923,7 +921,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
                 currentStartTime = DateTime.SpecifyKind(Settings.Culture.Calendar.AddWeeks(currentStartTime, -1), currentStartTime.Kind);
             }
 
-            Log.Warn($"No measurements found before {originalStartTime}, cannot fill empty calendar weeks");
+            Log.Warn($"No measurements found before {startTime}, cannot fill empty calendar weeks");
 
             return new DataMeasurement[0];
         }
