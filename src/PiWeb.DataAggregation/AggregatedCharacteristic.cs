@@ -18,7 +18,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 			Values = values;
 			Count = countOfCharacteristics;
 			CountedValues = new Dictionary<string, int>( DataAggregation.CharacteristicPathNameList.Count );
-			foreach( var name in DataAggregation.CharacteristicPathNameList.Where( name => name != "Count" ) )
+			foreach( var name in DataAggregation.CharacteristicPathNameList.Where( name => name != DataAggregation.CountPathName ) )
 			{
 				CountedValues.Add( name, 0 );
 			}
@@ -45,10 +45,10 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 				bool warning = false;
 				bool tolerance = false;
 				bool scrap = false;
-				bool tol02 = false;
-				bool gtTol02 = false;
-				bool ltTol01Gt02 = false;
-				bool ltTol015Gt01 = false;
+				bool greaterTolPlus20 = false;
+				bool lessTolPlus20 = false;
+				bool lessTolPlus15 = false;
+				bool lessTolPlus10 = false;
 				foreach( var c in characteristics )
 				{
 					var r = model[ c.Uuid, m.TimeOrMinDate ];
@@ -64,7 +64,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 
 					var value = c.Value.MeasuredValue.Value;
 
-					if( tolerance && tol02 )
+					if( tolerance && greaterTolPlus20 )
 					{
 						continue;
 					}
@@ -83,19 +83,19 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 
 						if( ValueIsOutOfLimitRange( value, toleranceLimit, 2.0 ) )
 						{
-							tol02 = true;
+							greaterTolPlus20 = true;
 						}
 						else if( ValueIsOutOfLimitRange( value, toleranceLimit, 1.5 ) )
 						{
-							gtTol02 = true;
+							lessTolPlus20 = true;
 						}
 						else if( ValueIsOutOfLimitRange( value, toleranceLimit, 1.0  ) )
 						{
-							ltTol01Gt02 = true;
+							lessTolPlus15 = true;
 						}
 						else if( ValueIsOutOfLimitRange( value, toleranceLimit, 0.5  ) )
 						{
-							ltTol015Gt01 = true;
+							lessTolPlus10 = true;
 						}
 					}
 
@@ -116,42 +116,42 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 
 				if( scrap )
 				{
-					CountedValues[ "OutOfScrap" ]++;
+					CountedValues[ DataAggregation.OutOfScrapPathName ]++;
 				}
 				if( scrap | tolerance )
 				{
 					if( !scrap )
 					{
-						CountedValues[ "OutOfTolerance" ]++;
+						CountedValues[ DataAggregation.OutOfTolerancePathName ]++;
 					}
-					if( tol02 )
+					if( greaterTolPlus20 )
 					{
-						CountedValues[ "GreaterTolPlus20" ]++;
+						CountedValues[ DataAggregation.GreaterTolerancePlus20PathName ]++;
 					}
-					else if( gtTol02 )
+					else if( lessTolPlus20 )
 					{
-						CountedValues[ "LessTolPlus20" ]++;
+						CountedValues[ DataAggregation.LessTolerancePlus20PathName ]++;
 					}
-					else if( ltTol01Gt02 )
+					else if( lessTolPlus15 )
 					{
-						CountedValues[ "LessTolPlus15" ]++;
+						CountedValues[ DataAggregation.LessTolerancePlus15PathName ]++;
 					}
-					else if( ltTol015Gt01 )
+					else if( lessTolPlus10 )
 					{
-						CountedValues[ "LessTolPlus10" ]++;
+						CountedValues[ DataAggregation.LessTolerancePlus10PathName ]++;
 					}
 					else
 					{
-						CountedValues[ "LessTolPlus05" ]++;
+						CountedValues[ DataAggregation.LessTolerancePlus05PathName ]++;
 					}
 				}
 				else if( warning )
 				{
-					CountedValues[ "OutOfWarning" ]++;
+					CountedValues[ DataAggregation.OutOfWarningPathName ]++;
 				}
 				else if( ok )
 				{
-					CountedValues[ "OK" ]++;
+					CountedValues[ DataAggregation.OkPathName ]++;
 				}
 			}
 		}
@@ -181,7 +181,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 
 			List<DataCharacteristic> characteristicList = new List<DataCharacteristic>();
 
-			PathInformation resultPath = PathInformation.Combine( ParentEntity.Path, new PathElement( InspectionPlanEntity.Characteristic, "Count" ) );
+			PathInformation resultPath = PathInformation.Combine( ParentEntity.Path, new PathElement( InspectionPlanEntity.Characteristic, DataAggregation.CountPathName ) );
 			if( model[ resultPath ] != null )
 			{
 				characteristicList.Add( new DataCharacteristic()
