@@ -126,9 +126,9 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.ViewModels
 
                 if (_IsGroupByCharacteristicEnabled
                     && Model.GroupByAttribute == null
-                    && _InspectionPlanModel.Configuration.IsCharacteristicKey((ushort)2571))
+                    && _InspectionPlanModel.Configuration.IsCharacteristicKey(2571))
                 {
-                    Model.GroupByAttribute = (ushort)2571;
+                    Model.GroupByAttribute = 2571;
                     RaisePropertyChanged(nameof(SelectedGroupByCharacteristic));
                     return;
                 }
@@ -355,7 +355,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.ViewModels
 
             if (documentationRequired == true)
             {
-                characteristicCriterias.Add(new AttributeConditionDescription(_InspectionPlanModel.Configuration.GetDefinition((ushort)2006),
+                characteristicCriterias.Add(new AttributeConditionDescription(_InspectionPlanModel.Configuration.GetDefinition(2006),
                     Operation.Equal, "1"));
             }
             else if (documentationRequired == null)
@@ -381,11 +381,11 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.ViewModels
             List<WriteAttributeAction> predefinedAttributes = Model.PredefinedAttributes.ToList();
 
             if (predefinedAttributes.All(attribute => attribute.Key != 4))
-                predefinedAttributes.Add(new WriteAttributeAction((ushort)4,
+                predefinedAttributes.Add(new WriteAttributeAction(4,
                     true, "${CurrentMeasurementAttribute(4)+OriginalMeasurementDateDifference}"));
 
             if (predefinedAttributes.All(attribute => attribute.Key != 6))
-                predefinedAttributes.Add(new WriteAttributeAction((ushort)6, true, string.Join(Environment.NewLine,
+                predefinedAttributes.Add(new WriteAttributeAction(6, true, string.Join(Environment.NewLine,
                     "${",
                     @"if RegEx.Match( 'Kopie$', CurrentMeasurementAttribute(6) ) then CurrentMeasurementAttribute(6) + ' (2)'",
                     @"else if RegEx.Match( 'Kopie \(\d+\)$', CurrentMeasurementAttribute(6) ) then RegEx.ExtractMatch( '^(.*Kopie )\(\d+\)$', CurrentMeasurementAttribute(6), 1 ) + '(' + ( ToInt( RegEx.ExtractMatch( 'Kopie \((\d+)\)$', CurrentMeasurementAttribute(6), 1 ) ) + 1 ) + ')'",
@@ -395,10 +395,10 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation.ViewModels
 
             if (predefinedAttributes.All(attribute => attribute.Key != 844))
             {
-                CatalogEntry specialType = _InspectionPlanModel.Catalogs.GetCatalogue((ushort)844, _InspectionPlanModel.Configuration)
+                CatalogEntry specialType = _InspectionPlanModel.Catalogs.GetCatalogue(844, _InspectionPlanModel.Configuration)
                     ?.CatalogEntries.FirstOrDefault(e => e.ToString() == "Sondermessung");
                 if (specialType != null)
-                    predefinedAttributes.Add(new WriteAttributeAction((ushort)844, false, specialType.Key));
+                    predefinedAttributes.Add(new WriteAttributeAction(844, false, specialType.Key));
             }
 
             if (predefinedAttributes.Count > Model.PredefinedAttributes.Length)
