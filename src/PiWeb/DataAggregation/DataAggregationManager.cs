@@ -128,14 +128,14 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 			if (loginRequestHandler == null)
 				throw new ArgumentNullException(nameof(loginRequestHandler));
 
-			var sourceParts = sourcePaths
+			var targetParts = sourcePaths
 				.Select(p => PathInformation.Combine(TargetPath, p))
 				.Select(p => WritableInspectionPlanModel[p])
 				.FilterNull()
 				.ToArray();
 
-			var resultDict = new Dictionary<PathInformation, DateTime>( sourceParts.Length );
-			foreach ( var targetPart in sourceParts )
+			var resultDict = new Dictionary<PathInformation, DateTime>( targetParts.Length );
+			foreach ( var targetPart in targetParts )
 			{
 				Log.Info($"Reading measurements for path '{targetPart.Path}'...");
 
@@ -152,8 +152,7 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 							LimitResult = 1
 						};
 
-						var path = targetPart.Path;
-						var measurement = (await dataServiceRestClient.GetMeasurements(path, latestMeasurementFilter)).FirstOrDefault();
+						var measurement = (await dataServiceRestClient.GetMeasurements(targetPart.Path, latestMeasurementFilter)).FirstOrDefault();
 						if ( measurement != null )
 						{
 							resultDict.Add( targetPart.Path, measurement.TimeOrMinDate );
