@@ -26,13 +26,13 @@ namespace Zenlelio.WELVIREL.PiWeb.DataAggregation
 		private static T LoadCore<T>(Stream stream, string fileName)
 			where T : DataAggregationRawDataFile
 		{
-			var dataAggregationSettings = Activator.CreateInstance<T>();
+			var rawDataFile = Activator.CreateInstance<T>();
 
-			Deserializer.CreateXmlStreamDeserializer(stream).Deserialize(dataAggregationSettings);
+			Deserializer.CreateXmlStreamDeserializer(stream).Deserialize(rawDataFile);
 
-			dataAggregationSettings.Name = Path.GetFileNameWithoutExtension(fileName);
+			rawDataFile.Name = Path.GetFileNameWithoutExtension(fileName);
 
-			return dataAggregationSettings;
+			return rawDataFile;
 		}
 
 		[DebuggerStepThrough]
